@@ -111,8 +111,7 @@ class Module1
         // IndexOutOfRangeException.
         string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
-        // Opened read-only. Only its subkeys are opened writable.
-        var skFileExtLov = hkcuSoftwareClassesFileExtensions.OpenSubKey(".lov");
+        var skFileExtLov = hkcuSoftwareClassesFileExtensions.OpenSubKey(".lov", true);
         if (skFileExtLov != null)
         {
             var OpenWithListKey = skFileExtLov.OpenSubKey("OpenWithList", true);
