@@ -107,8 +107,8 @@ class Module1
         skOSDOpenWithProgids.SetValue("DataExplorer.DataExplorerFileExtension", barray);
 
         bool exists = false;
-        // Slot letters for OpenWithList. Only eight exist, so an index past 7 throws
-        // IndexOutOfRangeException.
+        // Slot letters for OpenWithList. Only eight exist, and a list that uses all eight is left
+        // as it is.
         string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
         var skFileExtLov = hkcuSoftwareClassesFileExtensions.OpenSubKey(".lov", true);
@@ -119,8 +119,6 @@ class Module1
             {
                 string[] openWithList = OpenWithListKey.GetValueNames();
 
-                // ideally this should probably first try to find an unused
-                // slot rather than simply allocating the n+1'th slot.
                 foreach (var entry in openWithList)
                 {
                     if (entry.Length >= 1) // name must be >= 1 element, its name can't be "" 
@@ -134,15 +132,17 @@ class Module1
 
                 if (!exists)
                 {
-                    // The value names include MRUList, so Length - 1 equals the number of lettered
-                    // slots and picks the next letter. For example, a, b and MRUList give Length
-                    // 3, so the new slot is regVal[2] = "c".
-                    var index = openWithList.Length - 1;
-                    OpenWithListKey.SetValue(regVal[index], "DataExplorer.exe");
-                    var mru = (string)OpenWithListKey.GetValue("MRUList");
-                    // The new letter is appended, so "ab" becomes "abc". A missing MRUList reads
-                    // as null and yields just the letter.
-                    OpenWithListKey.SetValue("MRUList", mru + regVal[index]);
+                    // The new slot is the first letter that no value uses, so a, c and MRUList
+                    // give "b".
+                    var index = Array.FindIndex(regVal, letter => Array.IndexOf(openWithList, letter) < 0);
+                    if (index >= 0)
+                    {
+                        OpenWithListKey.SetValue(regVal[index], "DataExplorer.exe");
+                        var mru = (string)OpenWithListKey.GetValue("MRUList");
+                        // The new letter is appended, so "ab" becomes "abc". A missing MRUList reads
+                        // as null and yields just the letter.
+                        OpenWithListKey.SetValue("MRUList", mru + regVal[index]);
+                    }
                 }
             }
             else
@@ -190,7 +190,7 @@ class Module1
     {
         var r = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(".osd", true);
         if (r != null)
-            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKey(".osd");
+            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".osd");
 
         r = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("DataExplorer.DataExplorerFileExtension", true);
         if (r != null)
@@ -229,9 +229,8 @@ class Module1
         bool exists = false;
         string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
-        // Undoes the .lov step of register, assuming the viewer's slot is the last letter that
-        // register appended.
-        var skFileExtLov = r2.OpenSubKey(".lov");
+        // Undoes the .lov step of register: the viewer's slot, its letter in MRUList and its progid.
+        var skFileExtLov = r2.OpenSubKey(".lov", true);
         if (skFileExtLov != null)
         {
             var OpenWithListKey = skFileExtLov.OpenSubKey("OpenWithList", true);
@@ -254,31 +253,21 @@ class Module1
                 }
 
                 // options count = 2 one key to delete
+                // That key is the list, which holds only the viewer. The rest of .lov stays.
                 if ((openWithList.Length == 2) && (exists))
                 {
-                    r2.DeleteSubKeyTree(".lov");
+                    skFileExtLov.DeleteSubKeyTree("OpenWithList");
+                    OpenWithProgids.DeleteValue("DataExplorer.DataExplorerFileExtension");
                 }
                 else
                 {
-                    // Counts the lettered slots that remain. With a, b, c (the viewer) and
-                    // MRUList, Length 4 gives 2.
-                    int numEntries;
-                    if (exists)
-                        numEntries = openWithList.Length - 2;
-                    else
-                        numEntries = openWithList.Length - 1;
-
-                    var index = numEntries;
-                    var regValue = "a";
-                    // Rebuilds MRUList as the first numEntries letters in order, so numEntries 2
-                    // gives "ab".
-                    for (var i = 1; i < index; i++)
-                        regValue += regVal[i];
-                    OpenWithListKey.SetValue("MRUList", regValue);
                     if (exists)
                     {
-                        // This is the last letter in use. Length 4 gives regVal[2] = "c".
-                        var foo = regVal[openWithList.Length - 2];
+                        // The viewer's slot goes and only its letter leaves MRUList, so "cba" with the
+                        // viewer in b gives "ca".
+                        var foo = Array.Find(regVal, letter => (string)OpenWithListKey.GetValue(letter) == "DataExplorer.exe");
+                        var regValue = ((string)OpenWithListKey.GetValue("MRUList", "")).Replace(foo, "");
+                        OpenWithListKey.SetValue("MRUList", regValue);
                         OpenWithListKey.DeleteValue(foo);
                         OpenWithProgids.DeleteValue("DataExplorer.DataExplorerFileExtension");
                     }

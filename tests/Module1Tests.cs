@@ -60,6 +60,16 @@ public class Module1Tests : IDisposable
         }
     }
 
+    /// <summary>Writes the given name and value pairs to a key under HKCU, creating it.</summary>
+    static void Seed(string path, params object[] namesAndValues)
+    {
+        using (var key = Registry.CurrentUser.CreateSubKey(path))
+        {
+            for (var i = 0; i < namesAndValues.Length; i += 2)
+                key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
+        }
+    }
+
     [Fact]
     public void RegisterWritesOpenCommandsAndExtensionKeys()
     {
@@ -79,6 +89,7 @@ public class Module1Tests : IDisposable
     public void UnregisterRemovesWhatRegisterWrote()
     {
         Module1.main(new[] { Folder });
+        Registry.ClassesRoot.CreateSubKey(@".osd\ShellNew").Close();
 
         Assert.Equal(0, Module1.main(new string[0]));
 
@@ -94,44 +105,50 @@ public class Module1Tests : IDisposable
     [Fact]
     public void LovListGainsTheViewerOnceAndUnregisterTakesItBack()
     {
-        using (var list = Registry.CurrentUser.CreateSubKey(Lov + @"\OpenWithList"))
-        {
-            list.SetValue("a", "notepad.exe");
-            list.SetValue("b", "wordpad.exe");
-            list.SetValue("MRUList", "ab");
-        }
-        using (var progids = Registry.CurrentUser.CreateSubKey(Lov + @"\OpenWithProgids"))
-        {
-            progids.SetValue("txtfile", new byte[] { 0 });
-        }
+        // The viewer takes the free slot b, not c, and leaves with only its own slot and letter.
+        Seed(Lov + @"\OpenWithList", "a", "notepad.exe", "c", "wordpad.exe", "MRUList", "ca");
+        Seed(Lov + @"\OpenWithProgids", "txtfile", new byte[] { 0 });
 
         Module1.main(new[] { Folder });
         Assert.Equal(0, Module1.main(new[] { Folder }));
 
         Assert.Equal(new[] { "MRUList", "a", "b", "c" }, Names(Lov + @"\OpenWithList"));
-        Assert.Equal("DataExplorer.exe", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "c"));
-        Assert.Equal("abc", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "MRUList"));
+        Assert.Equal("DataExplorer.exe", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "b"));
+        Assert.Equal("cab", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "MRUList"));
         Assert.Equal(new[] { ProgId, "txtfile" }, Names(Lov + @"\OpenWithProgids"));
 
         Assert.Equal(0, Module1.main(new string[0]));
 
-        Assert.Equal(new[] { "MRUList", "a", "b" }, Names(Lov + @"\OpenWithList"));
-        Assert.Equal("ab", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "MRUList"));
+        Assert.Equal(new[] { "MRUList", "a", "c" }, Names(Lov + @"\OpenWithList"));
+        Assert.Equal("wordpad.exe", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "c"));
+        Assert.Equal("ca", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "MRUList"));
         Assert.Equal(new[] { "txtfile" }, Names(Lov + @"\OpenWithProgids"));
     }
 
     [Fact]
-    public void UnregisterDeletesLovThatListsOnlyTheViewer()
+    public void RegisterLeavesAFullLovListAlone()
     {
-        using (var list = Registry.CurrentUser.CreateSubKey(Lov + @"\OpenWithList"))
-        {
-            list.SetValue("a", "DataExplorer.exe");
-            list.SetValue("MRUList", "a");
-        }
+        Seed(Lov + @"\OpenWithList", "a", "1.exe", "b", "2.exe", "c", "3.exe", "d", "4.exe", "e", "5.exe", "f", "6.exe", "g", "7.exe", "h", "8.exe", "MRUList", "hgfedcba");
+
+        Assert.Equal(0, Module1.main(new[] { Folder }));
+
+        Assert.Equal("8.exe", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "h"));
+        Assert.Equal("hgfedcba", Value(Registry.CurrentUser, Lov + @"\OpenWithList", "MRUList"));
+        Assert.Equal(new[] { ProgId }, Names(Lov + @"\OpenWithProgids"));
+    }
+
+    [Fact]
+    public void UnregisterDeletesTheLovListThatHoldsOnlyTheViewerAndKeepsTheRest()
+    {
+        Seed(Lov + @"\OpenWithList", "a", "DataExplorer.exe", "MRUList", "a");
+        Seed(Lov + @"\OpenWithProgids", ProgId, new byte[] { 0 }, "txtfile", new byte[] { 0 });
+        Seed(Lov + @"\UserChoice", "Progid", "txtfile");
 
         Assert.Equal(0, Module1.main(new string[0]));
 
-        Assert.Null(Registry.CurrentUser.OpenSubKey(Lov));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(Lov + @"\OpenWithList"));
+        Assert.Equal(new[] { "txtfile" }, Names(Lov + @"\OpenWithProgids"));
+        Assert.Equal("txtfile", Value(Registry.CurrentUser, Lov + @"\UserChoice", "Progid"));
     }
 
     [Fact]
