@@ -43,11 +43,11 @@ class Module1
         classesRootKey2.SetValue("", "DataExplorer.DataExplorerFileExtension", RegistryValueKind.String);
 
         var classesRootApplications = Registry.ClassesRoot.OpenSubKey("Applications", true);
-        var subKey1pin = classesRootApplications.OpenSubKey("DataExplorer.exe", true);
-        if (subKey1pin == null)
-            subKey1pin = classesRootApplications.CreateSubKey("DataExplorer.exe");
+        var subKey1app = classesRootApplications.OpenSubKey("DataExplorer.exe", true);
+        if (subKey1app == null)
+            subKey1app = classesRootApplications.CreateSubKey("DataExplorer.exe");
 
-        var subKey1shell = subKey1pin.CreateSubKey("shell");
+        var subKey1shell = subKey1app.CreateSubKey("shell");
         var subKey1open = subKey1shell.CreateSubKey("open");
         var subKey1openCommand = subKey1open.CreateSubKey("command");
         // The quotes keep a path with spaces as one argument, and the shell replaces %1 with the
@@ -56,10 +56,10 @@ class Module1
 
         // set in HKLM too, useful for all users
         var hklm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Classes", true);
-        var subKeyLibreOffice = hklm.OpenSubKey(".osd", true);
-        if (subKeyLibreOffice == null)
-            subKeyLibreOffice = hklm.CreateSubKey(".osd");
-        subKeyLibreOffice.SetValue("", "DataExplorer.DataExplorerFileExtension", RegistryValueKind.String);
+        var hklmClassesKeyOsd = hklm.OpenSubKey(".osd", true);
+        if (hklmClassesKeyOsd == null)
+            hklmClassesKeyOsd = hklm.CreateSubKey(".osd");
+        hklmClassesKeyOsd.SetValue("", "DataExplorer.DataExplorerFileExtension", RegistryValueKind.String);
 
         // The class key is deleted and recreated so that no subkeys from an earlier registration
         // remain under it.
@@ -69,12 +69,12 @@ class Module1
         hklmClassesKeyWinApp = hklm.CreateSubKey("DataExplorer.DataExplorerFileExtension");
         hklmClassesKeyWinApp.SetValue("", "DataExplorer.DataExplorerFileExtension", RegistryValueKind.String);
 
-        var subKey1OpenHKLM = hklmClassesKeyWinApp.CreateSubKey("shell");
+        var subKeyHKLMshell = hklmClassesKeyWinApp.CreateSubKey("shell");
 
-        var subKey1foo = subKey1OpenHKLM.CreateSubKey("open");
+        var subKeyHKLMopen = subKeyHKLMshell.CreateSubKey("open");
 
-        var subKey1foo2 = subKey1foo.CreateSubKey("command");
-        subKey1foo2.SetValue("", "\"" + osdeBasePath + "\\DataExplorer.exe\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
+        var subKeyHKLMopenCommand = subKeyHKLMopen.CreateSubKey("command");
+        subKeyHKLMopenCommand.SetValue("", "\"" + osdeBasePath + "\\DataExplorer.exe\" \"%1\"", Microsoft.Win32.RegistryValueKind.String);
 
         var hkcuSoftwareClassesApplications = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Classes").OpenSubKey("Applications", true);
         var subKeyHKCU = hkcuSoftwareClassesApplications.OpenSubKey("DataExplorer.exe", true);
@@ -83,19 +83,19 @@ class Module1
         if (subKeyHKCU != null)
             hkcuSoftwareClassesApplications.DeleteSubKeyTree("DataExplorer.exe");
         subKeyHKCU = hkcuSoftwareClassesApplications.CreateSubKey("DataExplorer.exe");
-        var subKeyHKCU1 = subKeyHKCU.CreateSubKey("shell");
-        var subKeyHKCU2 = subKeyHKCU1.CreateSubKey("open");
-        var subKeyHKCU3 = subKeyHKCU2.CreateSubKey("command");
-        subKeyHKCU3.SetValue("", "\"" + osdeBasePath + "\\DataExplorer.exe\" \"%1\"");
+        var subKeyHKCUshell = subKeyHKCU.CreateSubKey("shell");
+        var subKeyHKCUopen = subKeyHKCUshell.CreateSubKey("open");
+        var subKeyHKCUopenCommand = subKeyHKCUopen.CreateSubKey("command");
+        subKeyHKCUopenCommand.SetValue("", "\"" + osdeBasePath + "\\DataExplorer.exe\" \"%1\"");
 
-        var hkcuSoftwareClassesFileExtensions = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("Explorer").OpenSubKey("FileExts", true);
-        subKeyHKCU = hkcuSoftwareClassesFileExtensions.OpenSubKey(".osd", true); // ext contains "."
+        var hkcuExplorerFileExts = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("Explorer").OpenSubKey("FileExts", true);
+        subKeyHKCU = hkcuExplorerFileExts.OpenSubKey(".osd", true); // ext contains "."
         // Dropping the whole per-user .osd entry also discards any other per-user settings stored
         // under it.
         if (subKeyHKCU != null)
-            hkcuSoftwareClassesFileExtensions.DeleteSubKeyTree(".osd");
+            hkcuExplorerFileExts.DeleteSubKeyTree(".osd");
 
-        var skOSD = hkcuSoftwareClassesFileExtensions.CreateSubKey(".osd");
+        var skOSD = hkcuExplorerFileExts.CreateSubKey(".osd");
         var skOSDOpenWithList = skOSD.CreateSubKey("OpenWithList");
         // A fresh list holds one slot "a", and MRUList names that slot.
         skOSDOpenWithList.SetValue("a", "DataExplorer.exe");
@@ -111,7 +111,7 @@ class Module1
         // as it is.
         string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
-        var skFileExtLov = hkcuSoftwareClassesFileExtensions.OpenSubKey(".lov", true);
+        var skFileExtLov = hkcuExplorerFileExts.OpenSubKey(".lov", true);
         if (skFileExtLov != null)
         {
             var OpenWithListKey = skFileExtLov.OpenSubKey("OpenWithList", true);
