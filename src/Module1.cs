@@ -188,49 +188,49 @@ class Module1
     /// </summary>
     internal static void unregisterDataExplorerFileExtension()
     {
-        var r = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(".osd", true);
-        if (r != null)
+        var classesRootKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(".osd", true);
+        if (classesRootKey != null)
             Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".osd");
 
-        r = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("DataExplorer.DataExplorerFileExtension", true);
-        if (r != null)
+        classesRootKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("DataExplorer.DataExplorerFileExtension", true);
+        if (classesRootKey != null)
             Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree("DataExplorer.DataExplorerFileExtension");
 
         // delete the key
-        var rClass = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("Applications", true);
-        var rDataExplorerApp = rClass.OpenSubKey("DataExplorer.exe", true);
+        var classesRootApplications = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("Applications", true);
+        var rDataExplorerApp = classesRootApplications.OpenSubKey("DataExplorer.exe", true);
         if (rDataExplorerApp != null)
-            rClass.DeleteSubKeyTree("DataExplorer.exe");
+            classesRootApplications.DeleteSubKeyTree("DataExplorer.exe");
 
-        var rm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Classes", true);
-        var r1 = rm.OpenSubKey(".osd", true);
-        if (r1 != null)
-            rm.DeleteSubKeyTree(".osd");
+        var hklm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Classes", true);
+        var hklmClassesKeyOsd = hklm.OpenSubKey(".osd", true);
+        if (hklmClassesKeyOsd != null)
+            hklm.DeleteSubKeyTree(".osd");
 
-        var hklmClassesKeyWinApp = rm.OpenSubKey("DataExplorer.DataExplorerFileExtension", true);
+        var hklmClassesKeyWinApp = hklm.OpenSubKey("DataExplorer.DataExplorerFileExtension", true);
         if (hklmClassesKeyWinApp != null)
-            rm.DeleteSubKeyTree("DataExplorer.DataExplorerFileExtension");
+            hklm.DeleteSubKeyTree("DataExplorer.DataExplorerFileExtension");
 
-        var hkcuVar1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Classes").OpenSubKey("Applications", true);
+        var hkcuSoftwareClassesApplications = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Classes").OpenSubKey("Applications", true);
 
-        var subKeyHKCUVar1 = hkcuVar1.OpenSubKey("DataExplorer.exe", true);
+        var subKeyHKCU = hkcuSoftwareClassesApplications.OpenSubKey("DataExplorer.exe", true);
 
         // Windows10: HKEY_CURRENT_USER\Software\Classes\Applications\DataExplorer.exe\
-        if (subKeyHKCUVar1 != null)
-            hkcuVar1.DeleteSubKeyTree("DataExplorer.exe");
+        if (subKeyHKCU != null)
+            hkcuSoftwareClassesApplications.DeleteSubKeyTree("DataExplorer.exe");
 
         // windows10 : subkey of HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts                                                                                      
-        var r2 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("Explorer").OpenSubKey("FileExts", true);
-        subKeyHKCUVar1 = r2.OpenSubKey(".osd", true); // ext contains "."
-        if (subKeyHKCUVar1 != null)
-            r2.DeleteSubKeyTree(".osd");
+        var hkcuExplorerFileExts = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("Explorer").OpenSubKey("FileExts", true);
+        subKeyHKCU = hkcuExplorerFileExts.OpenSubKey(".osd", true); // ext contains "."
+        if (subKeyHKCU != null)
+            hkcuExplorerFileExts.DeleteSubKeyTree(".osd");
 
         // Remove entry from regvalue a,b,c,..,h
         bool exists = false;
         string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
         // Undoes the .lov step of register: the viewer's slot, its letter in MRUList and its progid.
-        var skFileExtLov = r2.OpenSubKey(".lov", true);
+        var skFileExtLov = hkcuExplorerFileExts.OpenSubKey(".lov", true);
         if (skFileExtLov != null)
         {
             var OpenWithListKey = skFileExtLov.OpenSubKey("OpenWithList", true);
