@@ -109,7 +109,7 @@ class Module1
         bool exists = false;
         // Slot letters for OpenWithList. Only eight exist, and a list that uses all eight is left
         // as it is.
-        string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
+        string[] slotLetters = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
         var skFileExtLov = hkcuExplorerFileExts.OpenSubKey(".lov", true);
         if (skFileExtLov != null)
@@ -134,14 +134,14 @@ class Module1
                 {
                     // The new slot is the first letter that no value uses, so a, c and MRUList
                     // give "b".
-                    var index = Array.FindIndex(regVal, letter => Array.IndexOf(openWithList, letter) < 0);
+                    var index = Array.FindIndex(slotLetters, letter => Array.IndexOf(openWithList, letter) < 0);
                     if (index >= 0)
                     {
-                        OpenWithListKey.SetValue(regVal[index], "DataExplorer.exe");
+                        OpenWithListKey.SetValue(slotLetters[index], "DataExplorer.exe");
                         var mru = (string)OpenWithListKey.GetValue("MRUList");
                         // The new letter is appended, so "ab" becomes "abc". A missing MRUList reads
                         // as null and yields just the letter.
-                        OpenWithListKey.SetValue("MRUList", mru + regVal[index]);
+                        OpenWithListKey.SetValue("MRUList", mru + slotLetters[index]);
                     }
                 }
             }
@@ -157,13 +157,13 @@ class Module1
             var OpenWithProgids = skFileExtLov.OpenSubKey("OpenWithProgids", true);
             if (OpenWithProgids != null)
             {
-                string[] val = OpenWithProgids.GetValueNames();
+                string[] progidNames = OpenWithProgids.GetValueNames();
 
-                foreach (var i in val)
+                foreach (var progid in progidNames)
                 {
-                    if (i.Length >= 1)
+                    if (progid.Length >= 1)
                     {
-                        exists = (i == @"DataExplorer.DataExplorerFileExtension");
+                        exists = (progid == @"DataExplorer.DataExplorerFileExtension");
                         if (exists)
                             break;
                     }
@@ -227,7 +227,7 @@ class Module1
 
         // Remove entry from regvalue a,b,c,..,h
         bool exists = false;
-        string[] regVal = { "a", "b", "c", "d", "e", "f", "g", "h" };
+        string[] slotLetters = { "a", "b", "c", "d", "e", "f", "g", "h" };
 
         // Undoes the .lov step of register: the viewer's slot, its letter in MRUList and its progid.
         var skFileExtLov = hkcuExplorerFileExts.OpenSubKey(".lov", true);
@@ -265,10 +265,10 @@ class Module1
                     {
                         // The viewer's slot goes and only its letter leaves MRUList, so "cba" with the
                         // viewer in b gives "ca".
-                        var foo = Array.Find(regVal, letter => (string)OpenWithListKey.GetValue(letter) == "DataExplorer.exe");
-                        var regValue = ((string)OpenWithListKey.GetValue("MRUList", "")).Replace(foo, "");
-                        OpenWithListKey.SetValue("MRUList", regValue);
-                        OpenWithListKey.DeleteValue(foo);
+                        var viewerSlot = Array.Find(slotLetters, letter => (string)OpenWithListKey.GetValue(letter) == "DataExplorer.exe");
+                        var mru = ((string)OpenWithListKey.GetValue("MRUList", "")).Replace(viewerSlot, "");
+                        OpenWithListKey.SetValue("MRUList", mru);
+                        OpenWithListKey.DeleteValue(viewerSlot);
                         OpenWithProgids.DeleteValue("DataExplorer.DataExplorerFileExtension");
                     }
                 }
